@@ -1,0 +1,10 @@
+namespace TimeTrackAI.Models;
+
+public enum ActivityCategory
+{
+    DeepWork,
+    Communication,
+    Planning,
+    Distraction,
+    Neutral
+}
