@@ -128,6 +128,9 @@ public sealed class AppStateTests : DataFolderTest
         Assert.Equal(("Google Chrome", ActivityCategory.Distraction), (data.Activities[3].App, data.Activities[3].Category));
         state.RecordSample("chrome", "Docs - Google Chrome", TimeSpan.Zero, t0.AddMinutes(8));
         Assert.Equal(ActivityCategory.Neutral, data.Activities[4].Category);
+
+        data.Activities.Add(new ActivityRecord { App = "Slack", Start = t0.AddDays(-1), End = t0.AddDays(-1).AddMinutes(5) });
+        Assert.Equal(data.Activities.Take(5).Reverse(), state.TodayActivities);
     }
 
     [Fact]
@@ -200,6 +203,9 @@ public sealed class AppStateTests : DataFolderTest
         Assert.Equal([("Google Chrome", 30.0)], s.Distractions);
         Assert.Equal([("Atlas", 270.0, 10.0)], s.Projects);
         Assert.Equal(1.0, s.WeekFocusAverageHours, 6);
+        var row = Assert.Single(state.ProjectRows);
+        Assert.Equal(("Atlas", 4.5, 10.0), (row.Name, row.Hours, row.GoalHours));
+        Assert.Equal(task, Assert.Single(row.Tasks).Task);
 
         Assert.Equal([50.0, 40.0], state.HourlyMinutes[1..3]);
         Assert.Equal(13, state.HourlyMinutes.Length);

@@ -190,7 +190,12 @@ public sealed class AppState : ObservableObject
         record.IsLive = true;
         _live = record;
         _data.Activities.Add(record);
+        Raise(nameof(TodayActivities));
     }
+
+    /// <summary>Today's activity records, newest first.</summary>
+    public IReadOnlyList<ActivityRecord> TodayActivities =>
+        _data.Activities.Where(a => a.Start.Date == DateTime.Today).OrderByDescending(a => a.Start).ToList();
 
     /// <summary>Removes all activity records and focus sessions; projects and tasks stay.</summary>
     public void ClearHistory()
@@ -253,6 +258,12 @@ public sealed class AppState : ObservableObject
 
     public AiBrief Brief => AiCoach.Build(Snapshot);
 
+    /// <summary>Each project's focus hours over the 7 days ending today, with its open tasks.</summary>
+    public IReadOnlyList<ProjectRow> ProjectRows => Snapshot.Projects
+        .Zip(_data.Projects, (figures, project) => new ProjectRow(project.Name, figures.Minutes / 60, project.GoalHours,
+            TaskRows.Where(r => r.Task.ProjectId == project.Id).ToList()))
+        .ToList();
+
     /// <summary>Focus minutes in each hour from 8 to 20.</summary>
     public double[] HourlyMinutes => FocusByHour(DateTime.Today)[8..21];
 
@@ -288,8 +299,8 @@ public sealed class AppState : ObservableObject
 
     private void Refresh()
     {
-        foreach (var name in new[] { nameof(IsRunning), nameof(ElapsedText), nameof(ActiveTaskTitle), nameof(Snapshot), nameof(Brief),
-                     nameof(HourlyMinutes), nameof(WeekHours), nameof(DayLabels), nameof(GoalProgress) })
+        foreach (var name in new[] { nameof(IsRunning), nameof(ElapsedText), nameof(ActiveTaskTitle), nameof(Snapshot), nameof(Brief), nameof(ProjectRows),
+                     nameof(TodayActivities), nameof(HourlyMinutes), nameof(WeekHours), nameof(DayLabels), nameof(GoalProgress) })
             Raise(name);
     }
 

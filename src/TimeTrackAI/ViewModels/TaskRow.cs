@@ -10,3 +10,5 @@ public sealed class AiMessage
     public string Text { get; init; } = "";
     public string TimeText { get; init; } = "";
 }
+
+public sealed record ProjectRow(string Name, double Hours, double GoalHours, IReadOnlyList<TaskRow> Tasks);

@@ -1,0 +1,9 @@
+namespace TimeTrackAI.Views;
+
+public partial class TimelineView : System.Windows.Controls.UserControl
+{
+    public TimelineView()
+    {
+        InitializeComponent();
+    }
+}
