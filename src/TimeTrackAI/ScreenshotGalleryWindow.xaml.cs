@@ -15,8 +15,9 @@ public partial class ScreenshotGalleryWindow : Window
     {
         InitializeComponent();
         var folder = Path.Combine(StorageService.DataDirectory, "screenshots");
+        // ScreenshotService names each file by its capture time, so the name orders them.
         var shots = Directory.Exists(folder)
-            ? Directory.EnumerateFiles(folder, "*.png").OrderByDescending(File.GetLastWriteTime).Take(250).Select(Load).ToList()
+            ? Directory.EnumerateFiles(folder, "*.png").OrderByDescending(path => Path.GetFileName(path)).Take(250).Select(Load).ToList()
             : [];
         ShotsList.ItemsSource = shots;
         EmptyText.Visibility = shots.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
