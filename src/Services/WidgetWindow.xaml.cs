@@ -198,8 +198,7 @@ public partial class WidgetWindow : Window
     private Rect WorkAreaDips()
     {
         var work = SystemParameters.WorkArea;
-        var dpi = VisualTreeHelper.GetDpi(this);
-        return new Rect(work.Left / dpi.DpiScaleX, work.Top / dpi.DpiScaleY, work.Width / dpi.DpiScaleX, work.Height / dpi.DpiScaleY);
+        return work;
     }
 
     private void SavePosition()

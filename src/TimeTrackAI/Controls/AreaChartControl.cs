@@ -189,6 +189,7 @@ public sealed class AreaChartControl : FrameworkElement
             ctx.LineTo(new Point(points[points.Count - 1].X, baseline), true, false);
             ctx.LineTo(new Point(points[0].X, baseline), true, false);
         }
+        ctx.Close();
         geometry.Freeze();
         return geometry;
     }

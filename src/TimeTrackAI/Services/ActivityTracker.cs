@@ -56,7 +56,7 @@ public static class ActivityTracker
             using var process = Process.GetProcessById((int)processId);
             return (process.ProcessName, title.ToString(), idle);
         }
-        catch (ArgumentException)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
         {
             return null;
         }

@@ -52,7 +52,7 @@ public sealed class RingControl : FrameworkElement
 
         var thickness = Math.Min(Thickness, (min / 2.0) - 1);
         var center = new Point(ActualWidth / 2.0, ActualHeight / 2.0);
-        var radius = (min / 2.0) - (thickness / 2.0) - 2;
+        var radius = Math.Max(0, (min / 2.0) - (thickness / 2.0) - 2);
 
         var track = new SolidColorBrush(TrackColor);
         track.Freeze();
