@@ -39,7 +39,7 @@ public static class ActivityTracker
         return (app, category);
     }
 
-    /// <summary>The foreground window's process and title and the input idle time; null for this app's own windows.</summary>
+    /// <summary>The foreground window's process and title and the input idle time; null for this app's own windows and for a process that has already exited.</summary>
     public static (string Process, string Title, TimeSpan Idle)? Sample()
     {
         var window = GetForegroundWindow();
