@@ -154,14 +154,14 @@ public sealed class AreaChartControl : FrameworkElement
         {
             if ((h - StartHour) % 3 != 0 && h != EndHour) continue;
             double x = PadX + (double)(h - StartHour) / (EndHour - StartHour) * plotWidth;
-            var text = new FormattedText(AiLabel(h), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, 9.2, labelBrush,
+            var text = new FormattedText(HourLabel(h), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, 9.2, labelBrush,
                 VisualTreeHelper.GetDpi(this).PixelsPerDip);
             double left = Math.Clamp(x - text.Width / 2, 0, ActualWidth - text.Width);
             dc.DrawText(text, new Point(left, ActualHeight - PadBottom + 8));
         }
     }
 
-    static string AiLabel(int hour)
+    static string HourLabel(int hour)
     {
         string suffix = hour >= 12 ? "pm" : "am";
         int h = hour % 12;
