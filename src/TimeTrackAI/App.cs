@@ -127,7 +127,7 @@ public partial class App : Application
                     MainWindowInstance.Topmost = true;
                     MainWindowInstance.Topmost = false;
                     MainWindowInstance.Focus();
-                }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+                }), DispatcherPriority.ApplicationIdle);
             }
 
             // First-run flag is consumed after the guided setup.
@@ -347,11 +347,11 @@ public partial class App : Application
         window.Show();
         if (wasMaximized)
             window.Dispatcher.BeginInvoke(new Func<WindowState>(() => window.WindowState = WindowState.Maximized),
-                System.Windows.Threading.DispatcherPriority.Loaded);
+                DispatcherPriority.Loaded);
         else { window.Left = bounds.Left; window.Top = bounds.Top; window.Width = bounds.Width; window.Height = bounds.Height; }
 
         // Close the old window shortly after the new one is shown.
-        var closeTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
+        var closeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
         closeTimer.Tick += (_, _) =>
         {
             closeTimer.Stop();

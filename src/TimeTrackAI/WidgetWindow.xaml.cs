@@ -195,11 +195,7 @@ public partial class WidgetWindow : Window
         Top = Math.Clamp(Top, work.Top - 6, Math.Max(work.Top, work.Bottom - Height + 6));
     }
 
-    private Rect WorkAreaDips()
-    {
-        var work = SystemParameters.WorkArea;
-        return work;
-    }
+    private Rect WorkAreaDips() => SystemParameters.WorkArea;
 
     private void SavePosition()
     {

@@ -182,7 +182,7 @@ public static class AiService
                         429 => "AI quota or rate limit reached (429). Try again shortly.",
                         503 => "The AI model is busy right now (503). Trying another model.",
                         404 => "No available model accepted the request.",
-                        _ => $"AI request failed ({(int)response.StatusCode})."
+                        _ => $"AI request failed ({status})."
                     };
                     App.LogInfo($"Gemini model fallback: {model} {mode} -> {status}: {Trim(error)}");
                     if (status == 401 || status == 403)
@@ -238,7 +238,7 @@ public static class AiService
                     {
                         401 => "API key rejected (401). Create a fresh Gemini API key.",
                         403 => "API key does not have permission to list models (403).",
-                        _ => $"Could not list Gemini models ({(int)response.StatusCode})."
+                        _ => $"Could not list Gemini models ({status})."
                     };
                     continue;
                 }
